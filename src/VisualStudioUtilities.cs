@@ -55,7 +55,7 @@ namespace AlneRio.Reflector {
           EnvDTE.DTE[] DTEs = _GetDTEs();
           foreach (EnvDTE.DTE dte in DTEs) {
             try {
-              if (dte.MainWindow.HWnd == windowHandle) {
+              if (dte.MainWindow.HWnd == (IntPtr)windowHandle) {
                 return dte;
               }
             } catch (Exception e) {
