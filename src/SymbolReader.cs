@@ -177,8 +177,8 @@ namespace AlneRio.Reflector
 		}
 
 		/// <summary>
-		/// The URL length reported includes the terminating null, which is dropped; with the fixed
-		/// buffer of 256 chars, a longer path is not read in full here.
+		/// The URL length reported includes the terminating null, which is dropped; a path longer
+		/// than the buffer of 256 chars is read again into a buffer of the reported length.
 		/// </summary>
 		private static string GetURL(ISymUnmanagedDocument document)
 		{
@@ -186,6 +186,11 @@ namespace AlneRio.Reflector
 			char[] buffer = new char[capacity];
 			uint length;
 			document.GetURL(capacity, out length, buffer);
+			if (length > capacity)
+			{
+				buffer = new char[length];
+				document.GetURL(length, out length, buffer);
+			}
 			// A reported length of 0 would give a count of -1 and throw.
 			return new string(buffer, 0, (int) length - 1);
 		}
