@@ -42,10 +42,10 @@ namespace AlneRio.Reflector {
       public static void GoToSourceCode(EnvDTE.DTE dte, string cref) {
         using (new MessageFilter()) {
           EnvDTE.Command command = dte.Commands.Item("AlneRio.NET.GoToTest", -1);
-          object guidArg = (object)cref;
+          object customIn = cref;
           // The cref goes in as the command's first argument. No output is expected.
-          object inArg = null;
-          dte.Commands.Raise(command.Guid, command.ID, ref guidArg, ref inArg);
+          object customOut = null;
+          dte.Commands.Raise(command.Guid, command.ID, ref customIn, ref customOut);
           _BringDTEInstanceToFront(dte);
         }
       }
@@ -169,7 +169,7 @@ namespace AlneRio.Reflector {
       }
 
       private static void _BringDTEInstanceToFront(EnvDTE.DTE dte) {
-        IntPtr handle = (IntPtr)dte.MainWindow.HWnd;
+        IntPtr handle = dte.MainWindow.HWnd;
         // A minimized window is restored first, because only bringing it to the foreground would
         // leave it minimized.
         if (IsIconic(handle)) ShowWindowAsync(handle, SW_RESTORE);
