@@ -226,14 +226,13 @@ namespace AlneRio.Reflector
 		{
 			// The window handle of the hosting IDE is expected in this environment variable as a
 			// decimal integer; when it is unset, no IDE is used.
-			string cmdLine = Environment.GetEnvironmentVariable("DTE_MainWindow");
-			if (cmdLine == null) return null;
+			string mainWindow = Environment.GetEnvironmentVariable("DTE_MainWindow");
+			if (mainWindow == null) return null;
 
 			// A value that is not a decimal integer makes int.Parse throw.
-			int windowHandle = int.Parse(cmdLine);
+			int windowHandle = int.Parse(mainWindow);
 
-			DTE dte = VisualStudioUtilities.FindDTEByWindowHandle(windowHandle);
-			return dte;
+			return VisualStudioUtilities.FindDTEByWindowHandle(windowHandle);
 		}
 
 		private Image ToggleBreakpointImage
