@@ -59,10 +59,10 @@ namespace AlneRio.Reflector
 				{
 					// Only CLASS_E_CLASSNOTAVAILABLE leads to the older binder; any other COM
 					// failure leaves hr at 0, and reader stays null so the method returns null.
-					uint hex = (uint) exception.ErrorCode;
+					uint errorCode = (uint) exception.ErrorCode;
 
 					// CLASS_E_CLASSNOTAVAILABLE
-					if (hex == 0x80040111)
+					if (errorCode == 0x80040111)
 					{
 						// Attempt to use the ISymUnmanagedBinder interface for early versions
 						// of the Framework (v1.0).
